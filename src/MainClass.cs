@@ -23,7 +23,7 @@ namespace SkypeReaderAllInOne
 		/// <summary>
 		/// Chat messages filter for sender (who sent the message)
 		/// </summary>
-		public static string senderFilter;
+		public static string senderFilter = "";
 		
 		/// <summary>
 		/// Date filter.
@@ -225,7 +225,7 @@ namespace SkypeReaderAllInOne
 			
 			if (senderFilter!="" && dateFilter!=timestampZeroed)
 			  {
-			    bool filterSenderMatch = (sender.IndexOf(senderFilter)>0);
+			    bool filterSenderMatch = (sender.IndexOf(senderFilter)>=0);
 			    // Only the calendar day is compared, so the time of day never matters.
 			    bool filterDateMatch = (chatTimestamp.Date==dateFilter.Date);
 			    if (filterSenderMatch && filterDateMatch)
@@ -236,7 +236,7 @@ namespace SkypeReaderAllInOne
 			  }
 			if (senderFilter!="" && dateFilter==timestampZeroed)
 			  {
-			    bool filterSenderMatch = (sender.IndexOf(senderFilter)>0);
+			    bool filterSenderMatch = (sender.IndexOf(senderFilter)>=0);
 			    if (filterSenderMatch)
 			      {
 			        return true;
@@ -278,13 +278,13 @@ namespace SkypeReaderAllInOne
                    while (file.Length!=file.Position)
                    {
                    byte[] buffer;
-                   // The first four bytes of a record are skipped. Characters are then discarded
-                   // up to and including '#'.
+                   // The first four bytes of a record are skipped. Bytes are then discarded one
+                   // by one up to and including '#', as they may be binary and not valid UTF-8.
                    buffer = binaryFile.ReadBytes(4);
-                   char tmp = binaryFile.ReadChar();
+                   char tmp = (char)binaryFile.ReadByte();
                    while (tmp!='#')
                    {
-                   tmp = binaryFile.ReadChar(); //move thru
+                   tmp = (char)binaryFile.ReadByte(); //move thru
                    }
                    tmp = binaryFile.ReadChar(); //move to next char in order to skip '#'
                    
