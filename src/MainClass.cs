@@ -155,6 +155,8 @@ namespace SkypeReaderAllInOne
 		{
 			// Returns false to make Main show the help text and stop.
 			if (args.Length == 0 ) {return false;}
+			// An option given last has no value after it, so the help text is shown.
+			if (Array.IndexOf(new string[] {"-f","-o","-d","-s"}, args[args.Length-1])>=0) {return false;}
 			ArrayList arguments = new ArrayList();
 			arguments.AddRange(args);
 			// "-f" must appear exactly once. Its value is taken from the next argument.
@@ -177,14 +179,14 @@ namespace SkypeReaderAllInOne
 			  }
 			
 			// This holds whenever "-d" appears at least once. The first occurrence is used.
-			// DateTime.Parse reads the text with the current culture's rules.
+			// DateTime.Parse reads the text with the invariant culture's rules, month first.
 			if(arguments.LastIndexOf("-d")>=0 || arguments.IndexOf("-d")!=arguments.LastIndexOf("-d"))
 			  {
 				string dateText = (string)arguments[arguments.IndexOf("-d")+1];
 				try
 				  {
 				  //MM/dd/yyyy format is expected.
-				  dateFilter = DateTime.Parse(dateText);
+				  dateFilter = DateTime.Parse(dateText, System.Globalization.CultureInfo.InvariantCulture);
 				  }
 				catch(Exception)
 				  {
@@ -270,11 +272,12 @@ namespace SkypeReaderAllInOne
                    Console.WriteLine("Please wait ... this may take some time...");
                    try
                    {
-                   FileStream file  = File.OpenRead(databaseFile);
-                   BinaryReader binaryFile = new BinaryReader(file);
+                   using FileStream file  = File.OpenRead(databaseFile);
+                   using BinaryReader binaryFile = new BinaryReader(file);
                    
                    // Each pass reads one record. Running past the end inside a record raises
-                   // EndOfStreamException, which ends the whole scan.
+                   // EndOfStreamException, which ends the whole scan. The using declarations
+                   // close the reader and the file on every way out of this block.
                    while (file.Length!=file.Position)
                    {
                    byte[] buffer;
@@ -341,6 +344,8 @@ namespace SkypeReaderAllInOne
                          }
                       else
                       {
+                      timestamp[indice] = 0xe8; // the E8 was a timestamp byte, so it is kept
+                      indice++;
                       timestamp[indice] = doubleByte;
                       indice++;
                       doubleByte = binaryFile.ReadByte();
@@ -395,15 +400,16 @@ namespace SkypeReaderAllInOne
 		   //same here but this time we have the next value array for the message in the next segment
 		   
                    ArrayList GetMessageChars = new ArrayList();
-                   tmp = binaryFile.ReadChar();
-                   // The message text ends at the next NUL character.
-                   while (tmp!=0x00)
+                   doubleByte = binaryFile.ReadByte();
+                   // The message text ends at the next NUL byte. Its bytes are decoded as UTF-8 at
+                   // once, so a character that takes two chars, such as an emoji, is read whole.
+                   while (doubleByte!=0x00)
                    {
-                   GetMessageChars.Add(tmp);
-                   tmp = binaryFile.ReadChar();
+                   GetMessageChars.Add(doubleByte);
+                   doubleByte = binaryFile.ReadByte();
                    }
-                   char[] TheMessage = (char[]) (GetMessageChars.ToArray(typeof(char)));
-                   string TheChatMessage = new string(TheMessage);
+                   byte[] TheMessage = (byte[]) (GetMessageChars.ToArray(typeof(byte)));
+                   string TheChatMessage = System.Text.Encoding.UTF8.GetString(TheMessage);
 		   
                    if (IsFiltered(generatedTime,WhoSentThis,TheChatMessage))
                       {

@@ -15,7 +15,7 @@ namespace ChatHistoryReader.Tests
 		const string AliceOn25 = "December 25 2008 (alice) [alice/$bob]\nMerry Christmas!\n\n";
 		const string BobOn25 = "December 25 2008 (bob) [alice/$bob]\nThanks, you too\n\n";
 		const string CarolOn26 = "December 26 2008 (carol) [carol/$alice]\nCafé tomorrow?\n\n";
-		const string AliceOn26 = "December 26 2008 (alice) [carol/$alice]\nSure, at nine\n\n";
+		const string AliceOn26 = "December 26 2008 (alice) [carol/$alice]\nSure, at nine 🙂\n\n";
 
 		/// <summary>
 		/// The options as the program starts with them, read before any run changes them.
@@ -38,11 +38,12 @@ namespace ChatHistoryReader.Tests
 		}
 
 		/// <summary>
-		/// Runs Main with the starting options under the invariant culture and returns what it printed.
+		/// Runs Main with the starting options and returns what it printed. The culture writes dates
+		/// day first, so a date filter that passes is read month first whatever the machine's culture.
 		/// </summary>
 		static string Run(params string[] args)
 		{
-			CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("en-GB");
 			MainClass.senderFilter = startSenderFilter;
 			MainClass.dateFilter = startDateFilter;
 			StringWriter console = new StringWriter();
