@@ -291,16 +291,16 @@ namespace SkypeReaderAllInOne
                    }
                    tmp = binaryFile.ReadChar(); //move to next char in order to skip '#'
                    
-                   ArrayList charsBeforeEccounterEDE3 = new ArrayList(); //list of the chars we need in order to compose a string for the skype id
+                   ArrayList SkypeIDCharList = new ArrayList(); //list of the chars we need in order to compose a string for the skype id
                    // The conversation id runs from after '#' up to ';'. The ';' is not kept.
                    while (tmp != ';') //get the string for the skype user id
                     {
-                    charsBeforeEccounterEDE3.Add(tmp);
+                    SkypeIDCharList.Add(tmp);
                     tmp = binaryFile.ReadChar();
                     }
                    
-                   char[] TimestampIDChars = (char[])(charsBeforeEccounterEDE3.ToArray(typeof(char))); // chars in varibale character array
-                   string SkypeID = new string(TimestampIDChars); // convert all those cool chars into a cool string:)
+                   char[] SkypeIDChars = (char[])(SkypeIDCharList.ToArray(typeof(char))); // chars in varibale character array
+                   string SkypeID = new string(SkypeIDChars); // convert all those cool chars into a cool string:)
                    
                    byte doubleByte;
                    doubleByte = binaryFile.ReadByte();
@@ -363,13 +363,13 @@ namespace SkypeReaderAllInOne
                    // The decoded value counts seconds from 1970-01-01 00:00.
                    DateTime generatedTime = dateFrom1970.AddSeconds(integerTimestamp);
                    // gosh i think we ended the timestamp extraction
-                   ArrayList GetStringListUntilFirst0 = new ArrayList();
+                   ArrayList SenderCharList = new ArrayList();
                    tmp = binaryFile.ReadChar();
                    // The sender name ends at the first NUL character. ReadChar decodes with the
                    // reader's default UTF-8 encoding, so one char may use several bytes.
                    while (tmp!=(char)0x00)
                    {
-                   GetStringListUntilFirst0.Add(tmp);
+                   SenderCharList.Add(tmp);
                    tmp = binaryFile.ReadChar();
                    }
 		   // now we looking for the special marker 252
@@ -394,21 +394,21 @@ namespace SkypeReaderAllInOne
                      }
                    }
 
-                   char[] SkypeSender = (char[]) (GetStringListUntilFirst0.ToArray(typeof(char)));//now we have the string
+                   char[] SkypeSender = (char[]) (SenderCharList.ToArray(typeof(char)));//now we have the string
                    string WhoSentThis = new string(SkypeSender);//convert to convenient one
 
 		   //same here but this time we have the next value array for the message in the next segment
 		   
-                   ArrayList GetMessageChars = new ArrayList();
+                   ArrayList MessageByteList = new ArrayList();
                    doubleByte = binaryFile.ReadByte();
                    // The message text ends at the next NUL byte. Its bytes are decoded as UTF-8 at
                    // once, so a character that takes two chars, such as an emoji, is read whole.
                    while (doubleByte!=0x00)
                    {
-                   GetMessageChars.Add(doubleByte);
+                   MessageByteList.Add(doubleByte);
                    doubleByte = binaryFile.ReadByte();
                    }
-                   byte[] TheMessage = (byte[]) (GetMessageChars.ToArray(typeof(byte)));
+                   byte[] TheMessage = (byte[]) (MessageByteList.ToArray(typeof(byte)));
                    string TheChatMessage = System.Text.Encoding.UTF8.GetString(TheMessage);
 		   
                    if (IsFiltered(generatedTime,WhoSentThis,TheChatMessage))
