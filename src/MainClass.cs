@@ -280,10 +280,9 @@ namespace SkypeReaderAllInOne
                    // close the reader and the file on every way out of this block.
                    while (file.Length!=file.Position)
                    {
-                   byte[] buffer;
                    // The first four bytes of a record are skipped. Bytes are then discarded one
                    // by one up to and including '#', as they may be binary and not valid UTF-8.
-                   buffer = binaryFile.ReadBytes(4);
+                   binaryFile.ReadBytes(4);
                    char tmp = (char)binaryFile.ReadByte();
                    while (tmp!='#')
                    {
