@@ -220,7 +220,7 @@ namespace SkypeReaderAllInOne
 		public static bool IsFiltered(DateTime chatTimestamp,string sender,string message)
 		{
 			// A dateFilter still at DateTime.MinValue means no date filter was given.
-			DateTime timestampZeroed = new DateTime(DateTime.MinValue.Ticks);
+			DateTime timestampZeroed = DateTime.MinValue;
 			
 			// True means the message is written. With no filters, every message passes.
 			if (senderFilter=="" && dateFilter==timestampZeroed) {return true;}
@@ -358,7 +358,7 @@ namespace SkypeReaderAllInOne
 		      }
 		    }
                    uint integerTimestamp = TimeStampParse(timestamp); // compose the gathered timestamp bytes (5) into an UInt32
-                   DateTime dateFrom1970 = new DateTime(1970,1,1,0,0,0,0);// reference timestamp value
+                   DateTime dateFrom1970 = DateTime.UnixEpoch;// reference timestamp value
                    // The decoded value counts seconds from 1970-01-01 00:00.
                    DateTime generatedTime = dateFrom1970.AddSeconds(integerTimestamp);
                    // gosh i think we ended the timestamp extraction
