@@ -366,7 +366,7 @@ namespace SkypeReaderAllInOne
                    tmp = binaryFile.ReadChar();
                    // The sender name ends at the first NUL character. ReadChar decodes with the
                    // reader's default UTF-8 encoding, so one char may use several bytes.
-                   while (tmp!=(char)0x00)
+                   while (tmp!='\0')
                    {
                    SenderCharList.Add(tmp);
                    tmp = binaryFile.ReadChar();
